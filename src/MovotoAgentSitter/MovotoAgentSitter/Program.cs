@@ -85,7 +85,7 @@ namespace MovotoAgentSitter
                                     using (SqlConnection cong = new SqlConnection(connectionString))
                                     {
 
-                                        using (SqlCommand cmdg = new SqlCommand("insert into eventlog ([event]) values('err: " + message.Replace("'", "''") + "'", cong))
+                                        using (SqlCommand cmdg = new SqlCommand("insert into eventlog ([event]) values('err: " + message.Replace("'", "''") + "')", cong))
                                         {
                                             cong.Open();
                                             cmdg.ExecuteNonQuery();
@@ -132,7 +132,7 @@ namespace MovotoAgentSitter
                                     var message = e.Message + "\r\n" + sql + "\r\n" + e.StackTrace;
                                     using (SqlConnection cong = new SqlConnection(connectionString))
                                     {
-                                        using (SqlCommand cmdg = new SqlCommand("insert into eventlog ([event]) values('err: " + message.Replace("'", "''") + "'", cong))
+                                        using (SqlCommand cmdg = new SqlCommand("insert into eventlog ([event]) values('err: " + message.Replace("'", "''") + "')", cong))
                                         {
                                             cong.Open();
                                             cmdg.ExecuteNonQuery();
@@ -249,6 +249,7 @@ namespace MovotoAgentSitter
                 if (!agentimage.Contains("agentimageplaceholder"))
                 {
                     into1.Add("Agent Image:", agentimage);
+                    sb.Append("Agent Image:\t" + agentimage + "\r\n");
                 }
                 sb.Append("url:   " + agenturl + "\r\n");
                 sb.Append("page name:   " + into1["Name:"] + "\r\n");
@@ -641,20 +642,20 @@ namespace MovotoAgentSitter
                 if (lda.ContainsKey("reviews")) notes += lda["reviews"];
                 itemModelList.Add("agent_summary", notes);
                 AddJEV(tdc, 5216, itemModelList, "agent_summary", addedJobId);
-                if (listingStatus == "Represented Buyer")
+                if (itemModelList["type"] == "Represented Buyer")
                 {
-                    if (lda.ContainsKey("buyer_agent name")) itemModelList.Add("buyer_agent_name", lda["agent name"]);
-                    if (lda.ContainsKey("buyer_office")) itemModelList.Add("buyer_agent_office", lda["office"]);
+                    if (lda.ContainsKey("agent name")) itemModelList.Add("buyer_agent_name", lda["agent name"]);
+                    if (lda.ContainsKey("office")) itemModelList.Add("buyer_agent_office", lda["office"]);
 
-                    AddJEV(tdc, 55, itemModelList, "buyer_agent name", addedJobId);
-                    AddJEV(tdc, 58, itemModelList, "buyer_office", addedJobId);
+                    AddJEV(tdc, 55, itemModelList, "buyer_agent_name", addedJobId);
+                    AddJEV(tdc, 58, itemModelList, "buyer_agent_office", addedJobId);
                 }
-                else if (listingStatus == "Represented Seller")
+                else if (itemModelList["type"] == "Represented Seller")
                 {
-                    if (lda.ContainsKey("seller_agent name")) itemModelList.Add("seller_agent_name", lda["agent name"]);
-                    if (lda.ContainsKey("seller_office")) itemModelList.Add("seller_agent_office", lda["office"]);
-                    AddJEV(tdc, 597, itemModelList, "seller_agent name", addedJobId);
-                    AddJEV(tdc, 598, itemModelList, "seller_office", addedJobId);
+                    if (lda.ContainsKey("agent name")) itemModelList.Add("seller_agent_name", lda["agent name"]);
+                    if (lda.ContainsKey("office")) itemModelList.Add("seller_agent_office", lda["office"]);
+                    AddJEV(tdc, 597, itemModelList, "seller_agent_name", addedJobId);
+                    AddJEV(tdc, 598, itemModelList, "seller_agent_office", addedJobId);
                 }
 
                 if (addSearch)
