@@ -175,9 +175,7 @@ namespace MovotoAgentSitter
             w.Write(new byte[] { 11, 0, 0x08, 0x34 });
             var answer = new MemoryStream();
             w = new BinaryWriter(answer);
-            w.Write((byte)0xAD);
-            w.Write((ushort)ack.Length);
-            w.Write(ack.ToArray());
+            WriteToken(w, 0xAD, ack);
             w.Write(Done(0, 0));
             return answer.ToArray();
         }
@@ -302,9 +300,15 @@ namespace MovotoAgentSitter
             WriteName(e, InstanceName);
             WriteName(e, "");
             e.Write(1);
-            w.Write((byte)0xAA);
-            w.Write((ushort)error.Length);
-            w.Write(error.ToArray());
+            WriteToken(w, 0xAA, error);
+        }
+
+        // A token whose body is preceded by its length (LOGINACK, ERROR).
+        static void WriteToken(BinaryWriter w, byte token, MemoryStream body)
+        {
+            w.Write(token);
+            w.Write((ushort)body.Length);
+            w.Write(body.ToArray());
         }
 
         static byte[] Done(ushort status, long rowCount)
