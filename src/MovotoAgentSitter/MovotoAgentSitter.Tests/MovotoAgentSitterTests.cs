@@ -64,22 +64,27 @@ namespace MovotoAgentSitter
         }
 
         [Fact]
-        public void FailingStatementIsLoggedOnItsTenthTryAndRetriedUntilItWorks()
+        public void FailingStatementIsLoggedOnItsTenthTryThenThrown()
         {
             StartStandIns();
             Query("create table tries (n int); create table triesWhenLogged (n int); " +
                 "create trigger logged after insert on eventlog begin insert into triesWhenLogged select count(*) from tries; end");
-            var statement = new Thread(() => Program.ExecuteSQL("insert into tries values (1); insert into later values (1)")) { IsBackground = true };
-            statement.Start();
+            var statement = Task.Run(() => Program.ExecuteSQL("insert into tries values (1); insert into later values (1)"));
+            Assert.ThrowsAny<Exception>(() => statement.Wait(TimeSpan.FromMinutes(1)));
 
-            var events = WaitFor(() => Query("select [event] from eventlog"), e => e.Rows.Count > 0, TimeSpan.FromMinutes(1));
+            var events = Query("select [event] from eventlog");
+            Assert.Single(events.Rows);
             Assert.StartsWith("err: ", (string)events.Rows[0]["event"]);
             Assert.Contains("insert into later values (1)", (string)events.Rows[0]["event"]);
             Assert.Equal(10L, Query("select n from triesWhenLogged").Rows[0]["n"]);
-            Query("create table later (x int)");
-            Assert.True(statement.Join(TimeSpan.FromMinutes(1)));
-            Assert.Single(Query("select x from later").Rows);
-            Assert.Single(Query("select [event] from eventlog").Rows);
+            Assert.Equal(10L, Query("select count(*) from tries").Rows[0][0]);
+
+            // A query that keeps failing in an agent's thread is logged, given up and leaves the program running.
+            Query("drop table jobs");
+            var agent = Task.Run(() => Program.slowinsert(new System.Text.StringBuilder(
+                "agent name:\tJane Doe\r\n=== start listing ===\r\nurl:\tx.htm\r\nprice:\t1\r\nstatus:\tActive\r\n=== end listing ===\r\n")));
+            Assert.True(agent.Wait(TimeSpan.FromMinutes(1)));
+            Assert.Contains("select top 1 * from jobs", (string)Query("select [event] from eventlog order by id desc").Rows[0]["event"]);
         }
 
         List<string> FirstListingProblems()

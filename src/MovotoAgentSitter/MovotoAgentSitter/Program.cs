@@ -101,6 +101,7 @@ namespace MovotoAgentSitter
                 {
                     err = exh;
                 }
+                if (trys == 0) throw err;
 
             }
         }
@@ -147,6 +148,7 @@ namespace MovotoAgentSitter
                 {
                     err = exh;
                 }
+                if (trys == 0) throw err;
 
             }
 
@@ -678,7 +680,14 @@ namespace MovotoAgentSitter
         public static void slowinsert(object o)
         {
             var sb = (StringBuilder)o;
-            ProcessAgentData(sb);
+            try
+            {
+                ProcessAgentData(sb);
+            }
+            catch (Exception exc)
+            {
+                Console.WriteLine("!! EXP at ProcessAgentData: " + exc.Message);
+            }
         }
 
 
