@@ -425,15 +425,15 @@ namespace MovotoAgentSitter
 
         }
 
-        private static void ProcessAgentData(StringBuilder sbsb)
+        private static void ProcessAgentData(StringBuilder sb)
         {
             Dictionary<string, string> lda = new Dictionary<string, string>();
-            string s = sbsb.ToString();
-            string[] listings = s.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            string s = sb.ToString();
+            string[] lines = s.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             bool on = false;
             Dictionary<string, string> li = new Dictionary<string, string>();
             List<Dictionary<string, string>> lod = new List<Dictionary<string, string>>();
-            foreach (string item in listings)
+            foreach (string item in lines)
             {
                 if (item == "=== end listing ===")
                 {
@@ -449,16 +449,14 @@ namespace MovotoAgentSitter
                 {
                     if (!on)
                     {
-                        string inList = item;
-                        var spl = inList.Split(new string[] { ":   " }, StringSplitOptions.None);
-                        if (spl.Length < 2) spl = inList.Split(new string[] { ":\t" }, StringSplitOptions.None);
+                        var spl = item.Split(new string[] { ":   " }, StringSplitOptions.None);
+                        if (spl.Length < 2) spl = item.Split(new string[] { ":\t" }, StringSplitOptions.None);
                         if (!(lda.ContainsKey(spl[0])) && (spl.Length > 1)) lda.Add(spl[0], spl[1]);
                     }
                     else
                     {
-                        var inList = item;
-                        var spl = inList.Split(new string[] { ":   " }, StringSplitOptions.None);
-                        if (spl.Length < 2) spl = inList.Split(new string[] { ":\t" }, StringSplitOptions.None);
+                        var spl = item.Split(new string[] { ":   " }, StringSplitOptions.None);
+                        if (spl.Length < 2) spl = item.Split(new string[] { ":\t" }, StringSplitOptions.None);
                         li.Add(spl[0], spl[1]);
                     }
                 }
@@ -467,12 +465,12 @@ namespace MovotoAgentSitter
 
 
 
-            var sembed = "zzz no single name match";
+            var reversedName = "zzz no single name match";
             if (agent_first_n_last.Contains(' '))
             {
-                sembed = agent_first_n_last.Split(' ')[1] + " " + agent_first_n_last.Split(' ')[0];
+                reversedName = agent_first_n_last.Split(' ')[1] + " " + agent_first_n_last.Split(' ')[0];
             }
-            var st = "%" + sembed.Replace(" ", "%") + "%";
+            var st = "%" + reversedName.Replace(" ", "%") + "%";
 
             var qufind = "select * from arelloagents_bouild where name like '" + st.Replace("'", "''") + "'";
             var dtpeeplu = new System.Data.DataTable();
@@ -483,7 +481,7 @@ namespace MovotoAgentSitter
             foreach (var itemModelList in lod)
             {
                 bool addSearch = false;
-                int indexOnpage = -9;
+                int infoSourceId = -9;
                 var itemCMURL = "http://www.movoto.com/" + itemModelList["url"];
                 var listingPrice = itemModelList["price"];
                 var listingStatus = itemModelList["status"];
@@ -492,7 +490,7 @@ namespace MovotoAgentSitter
                 string forEntityRow = "-99";
 
                 int round = 0;
-                var qu = "select top 1 * from jobs where url='" + itemCMURL.Replace("'", "''") + "' and infosourceid=" + indexOnpage + " order by id desc";
+                var qu = "select top 1 * from jobs where url='" + itemCMURL.Replace("'", "''") + "' and infosourceid=" + infoSourceId + " order by id desc";
                 var dt = GetDataTable(qu);
 
                 listingPrice = listingPrice.Replace(",", "").Replace("$", "").Replace(".00", "").Trim();
@@ -505,7 +503,7 @@ namespace MovotoAgentSitter
                 posOnPage++;
                 if (dt.Rows.Count == 0)
                 {
-                    var dtnew = GetDataTable("insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (1,'" + itemCMURL.Replace("'", "''") + "','7'," + indexOnpage + "," + round + ",1," + (posOnPage - 1) + ",'" + forEntityRow + "','" + listingPrice + "','" + listingStatus.Replace("'", "''") + "');select @@identity");
+                    var dtnew = GetDataTable("insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (1,'" + itemCMURL.Replace("'", "''") + "','7'," + infoSourceId + "," + round + ",1," + (posOnPage - 1) + ",'" + forEntityRow + "','" + listingPrice + "','" + listingStatus.Replace("'", "''") + "');select @@identity");
 
                     Console.WriteLine(DateTime.Now.Second + ": new $" + listingPrice + " - " + posOnPage + " - " + listingStatus);
 
@@ -518,7 +516,7 @@ namespace MovotoAgentSitter
 
 
 
-                    var dtnew = GetDataTable("insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (3,'" + itemCMURL.Replace("'", "''") + "','7'," + indexOnpage + "," + round + ",1," + (posOnPage - 1) + ",'-99','" + listingPrice + "','" + listingStatus.Replace("'", "''") + "');select @@identity");
+                    var dtnew = GetDataTable("insert into jobs (state,URL,projectID,infosourceid,round,page,indonpage,forentityid,price,listingstatus) values (3,'" + itemCMURL.Replace("'", "''") + "','7'," + infoSourceId + "," + round + ",1," + (posOnPage - 1) + ",'-99','" + listingPrice + "','" + listingStatus.Replace("'", "''") + "');select @@identity");
                     Console.WriteLine(DateTime.Now.Second + ": update $" + listingPrice + " - " + posOnPage + " - " + listingStatus);
 
                     addSearch = true;
@@ -615,7 +613,7 @@ namespace MovotoAgentSitter
 
                 if (lda.ContainsKey("Top Locations Served")) itemModelList.Add("agent_locations", lda["Top Locations Served"]);
                 if (lda.ContainsKey("Languages")) itemModelList.Add("agent_languages", lda["Languages"]);
-                if (lda.ContainsKey("MLS Association")) itemModelList.Add("agent_mls_assiciation", lda["MLS Association"]);
+                if (lda.ContainsKey("MLS Association")) itemModelList.Add("agent_mls_association", lda["MLS Association"]);
                 if (lda.ContainsKey("State License Info")) itemModelList.Add("agent_state_licence_info", lda["State License Info"]);
                 if (lda.ContainsKey("Experience")) itemModelList.Add("agent_experience", lda["Experience"]);
                 if (lda.ContainsKey("About Me")) itemModelList.Add("agent_about_me", lda["About Me"]);
@@ -637,7 +635,7 @@ namespace MovotoAgentSitter
                 AddJEV(tdc, 5210, itemModelList, "agent_specialities", addedJobId);
                 AddJEV(tdc, 5211, itemModelList, "agent_interests", addedJobId);
                 AddJEV(tdc, 5212, itemModelList, "agent_state_licence_info", addedJobId);
-                AddJEV(tdc, 5213, itemModelList, "agent_mls_assiciation", addedJobId);
+                AddJEV(tdc, 5213, itemModelList, "agent_mls_association", addedJobId);
                 AddJEV(tdc, 5214, itemModelList, "agent_experience", addedJobId);
 
                 if (lda.ContainsKey("License #")) notes = "License #: " + lda["License #"] + "<br/>" + notes;
