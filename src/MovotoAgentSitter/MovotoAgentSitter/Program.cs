@@ -242,20 +242,20 @@ namespace MovotoAgentSitter
             }
             else
             {
-                Dictionary<string, string> into = new Dictionary<string, string>();
-                Dictionary<string, string> into1 = new Dictionary<string, string>();
-                into1.Add("Name:", agentpagename);
+                Dictionary<string, string> profileRows = new Dictionary<string, string>();
+                Dictionary<string, string> agentInfo = new Dictionary<string, string>();
+                agentInfo.Add("Name:", agentpagename);
                 var agentname = System.Text.RegularExpressions.Regex.Match(s1, "<h1>([^<]+)</h1>").Groups[1].Captures[0].Value;
-                into1.Add("Agent Name:", agentname);
+                agentInfo.Add("Agent Name:", agentname);
                 var agentimage = System.Text.RegularExpressions.Regex.Match(s1, "<img src=\"([^\"]+)\" [^a]+ alt=\"" + agentname.Replace("(", "\\(").Replace(")", "\\)") + "\" />", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Groups[1].Captures[0].Value;
                 if (!agentimage.Contains("agentimageplaceholder"))
                 {
-                    into1.Add("Agent Image:", agentimage);
+                    agentInfo.Add("Agent Image:", agentimage);
                     sb.Append("Agent Image:\t" + agentimage + "\r\n");
                 }
                 sb.Append("url:   " + agenturl + "\r\n");
-                sb.Append("page name:   " + into1["Name:"] + "\r\n");
-                sb.Append("agent name:   " + into1["Agent Name:"] + "\r\n");
+                sb.Append("page name:   " + agentInfo["Name:"] + "\r\n");
+                sb.Append("agent name:   " + agentInfo["Agent Name:"] + "\r\n");
                 String office;
                 String city;
                 String state;
@@ -270,19 +270,19 @@ namespace MovotoAgentSitter
                     sb.Append("office:   " + office + "\r\n");
                     sb.Append("agentcity:   " + city + "\r\n");
                     sb.Append("state:   " + state + "\r\n");
-                    into.Add("Experience:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("License #:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("Top Locations Served:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("Languages:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("About Me:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("Specialities:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("Interests:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("Certifications/Awards:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("MLS Association:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("State License Info:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("Website:", @"</td>.+?</tr>.+?<tr>");
-                    into.Add("Blog:", @"</td>.+?</tr>.+?<tr>");
-                    foreach (var item in into)
+                    profileRows.Add("Experience:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("License #:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("Top Locations Served:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("Languages:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("About Me:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("Specialities:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("Interests:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("Certifications/Awards:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("MLS Association:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("State License Info:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("Website:", @"</td>.+?</tr>.+?<tr>");
+                    profileRows.Add("Blog:", @"</td>.+?</tr>.+?<tr>");
+                    foreach (var item in profileRows)
                     {
                         var c = System.Text.RegularExpressions.Regex.Match(s1, item.Key);
                         var start = c.Index;
@@ -317,7 +317,7 @@ namespace MovotoAgentSitter
                                 }
                                 if (val.Trim().Trim(',').Trim() != "")
                                 {
-                                    into1.Add(item.Key, val.Trim().Trim(',').Trim());
+                                    agentInfo.Add(item.Key, val.Trim().Trim(',').Trim());
                                     sb.Append(item.Key + "\t" + val.Trim().Trim(',').Trim() + "\r\n");
                                 }
                             }
