@@ -175,7 +175,7 @@ namespace MovotoAgentSitter
         private static void GetAllAgentPagesFromSitemap()
         {
             string r = new CGWebClient().DownloadString("http://www.movoto.com/agents/sitemap.xml");
-            var resp = r.ToString().Split(new[] { "<loc>" }, StringSplitOptions.RemoveEmptyEntries);
+            var resp = r.Split(new[] { "<loc>" }, StringSplitOptions.RemoveEmptyEntries);
             int count = 0;
             foreach (string st in resp)
             {
@@ -192,7 +192,7 @@ namespace MovotoAgentSitter
                         new CGWebClient().DownloadFile(st1, AppDomain.CurrentDomain.BaseDirectory + "\\current\\" + st1.Substring(st1.LastIndexOf('/') + 1));
                         Decompress(new FileInfo(AppDomain.CurrentDomain.BaseDirectory + "\\current\\" + st1.Substring(st1.LastIndexOf('/') + 1)));
                         var agz = System.IO.File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\current\\" + st1.Substring(st1.LastIndexOf('/') + 1).Replace(".gz", ""));
-                        var x = agz.ToString().Split(new[] { "<loc>" }, StringSplitOptions.RemoveEmptyEntries);
+                        var x = agz.Split(new[] { "<loc>" }, StringSplitOptions.RemoveEmptyEntries);
                         int o = 0;
                         foreach (string agsub in x)
                         {
@@ -405,7 +405,7 @@ namespace MovotoAgentSitter
                     }//per list
 
 
-                    Console.WriteLine(agentpagename + "\t" + state + "\\" + city + "\t" + (System.Linq.Enumerable.Count<string>(listings) - 2) + " homes " + (agentimage.Contains("agentimageplaceholder") ? "\t no image" : "HAD IMAGE"));
+                    Console.WriteLine(agentpagename + "\t" + state + "\\" + city + "\t" + (listings.Count() - 2) + " homes " + (agentimage.Contains("agentimageplaceholder") ? "\t no image" : "HAD IMAGE"));
                     try
                     {
                         Thread p = new Thread(new ParameterizedThreadStart(slowinsert));
